@@ -1,5 +1,4 @@
 using StreamJsonRpc;
-using PNConfigLib.Project;
 using PNConfigLib.MicroWin.MWPNProject;
 using Microsoft.VisualStudio.Threading;
 using PNConfigLib.MicroWin.GSD;
@@ -67,7 +66,7 @@ namespace MWPNRunner
         private void InitializeGsdServiceFormDir(string gsdInstallDir)
         {
             RunnerArgs runnerArgs = _serviceProvider.GetRequiredService<IOptions<RunnerArgs>>().Value;
-            List<GSDFileValidCache>?  gsdFileCaches = MicroWinGsdFilesManager.InitializeGsdValidCachFromFile();
+            List<GSDFileValidCache>?  gsdFileCaches = MicroWinGsdFilesManager.InitializeGsdValidCachFromFile()?.ToList();
             if (gsdFileCaches != null && gsdFileCaches.Count > 0)
             {
                 HashSet<string> gsdFileNames = MicroWinGsdMgr.GetDirectoryAllGsdFiles(gsdInstallDir).Select(x => Path.GetFileName(x)).ToHashSet();
