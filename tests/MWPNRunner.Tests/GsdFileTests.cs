@@ -127,20 +127,25 @@ namespace MWPNRunner.Tests
         }
 
         [Fact]
-        public async Task StartReadsTheInstallDateFromTheV30InstallLog()
+        public async Task StartReadsTheInstallDatesFromTheV30InstallLogBehindAnEmptyCacheFile()
         {
-            WriteGsd(_gsdmlDir, GsdName, true);
+            string[] gsdNames = { GsdName, OtherGsdName };
             using (MemoryStream entries = new MemoryStream())
             {
                 using (BinaryWriter writer = new BinaryWriter(entries, Encoding.ASCII, true))
                 {
-                    writer.Write(1);
-                    foreach (string text in new[] { GsdName, "2019-05-08 10:15:00" })
+                    writer.Write(gsdNames.Length);
+                    foreach (string gsdName in gsdNames)
                     {
-                        writer.Write((ushort)text.Length);
-                        writer.Write(Encoding.ASCII.GetBytes(text));
+                        WriteGsd(_gsdmlDir, gsdName, true);
+                        foreach (string text in new[] { gsdName, "2019-05-08 10:15:00" })
+                        {
+                            writer.Write((ushort)text.Length);
+                            writer.Write(Encoding.ASCII.GetBytes(text));
+                        }
                     }
                 }
+                File.WriteAllText(Path.Combine(_gsdmlDir, "GSDFileValidCaches.json"), "");
                 using (FileStream log = File.Create(Path.Combine(_gsdmlDir, "InstallLog.dat")))
                 {
                     log.Write(BitConverter.GetBytes((int)entries.Length));
@@ -152,9 +157,9 @@ namespace MWPNRunner.Tests
             }
             using (RunnerProcess runner = new RunnerProcess(_workDir))
             {
-                JObject installed = Assert.Single(await runner.Call<List<JObject>>("MicroWinGetInstalledGsds"));
-                Assert.Equal(GsdName, (string)installed["GsdName"]);
-                Assert.Equal("2019-05-08 10:15:00", (string)installed["InstallDateTime"]);
+                List<JObject> installed = await runner.Call<List<JObject>>("MicroWinGetInstalledGsds");
+                Assert.Equal(gsdNames, installed.Select(x => (string)x["GsdName"]));
+                Assert.All(installed, x => Assert.Equal("2019-05-08 10:15:00", (string)x["InstallDateTime"]));
             }
         }
     }

@@ -265,7 +265,7 @@ namespace MWPNRunner
                             return null;
                         }
                         UInt32 zipLength = BitConverter.ToUInt32(buffers, 0);
-                        if (zipLength == 0 || zipLength > buffers.Length - 4)
+                        if (zipLength == 0)
                         {
                             return null;
                         }
@@ -336,7 +336,7 @@ namespace MWPNRunner
                         {
                             using (StreamReader reader = new StreamReader(gsdCachesPath, Encoding.UTF8))
                             {
-                                gsdFileCaches = JsonConvert.DeserializeObject<List<GSDFileValidCache>>(reader.ReadToEnd());
+                                gsdFileCaches = JsonConvert.DeserializeObject<List<GSDFileValidCache>>(reader.ReadToEnd()) ?? new List<GSDFileValidCache>();
                             }
                             break;
                         }
