@@ -44,12 +44,12 @@ namespace MWPNRunner
                 string gsdInstallDir = MicroWinGsdFilesManager.GetGSDInstallPath();                
                 if (!string.IsNullOrEmpty(gsdInstallDir))
                 {
-                    InitializeGsdServiceFormDir(gsdInstallDir);
+                    InitializeGsdServiceFromDir(gsdInstallDir);
                 }
                 string smartGSDTemplateDir = MicroWinGsdFilesManager.GetSmartTemplateGSDPath();
                 if (!string.IsNullOrEmpty(smartGSDTemplateDir))
                 {
-                    InitializeSmartGsdTemplateFormDir(smartGSDTemplateDir);
+                    InitializeSmartGsdTemplateFromDir(smartGSDTemplateDir);
                 }
             }
             catch (Exception)
@@ -63,7 +63,7 @@ namespace MWPNRunner
             return Task.CompletedTask;
         }
 
-        private void InitializeGsdServiceFormDir(string gsdInstallDir)
+        private void InitializeGsdServiceFromDir(string gsdInstallDir)
         {
             RunnerArgs runnerArgs = _serviceProvider.GetRequiredService<IOptions<RunnerArgs>>().Value;
             List<GSDFileValidCache>?  gsdFileCaches = MicroWinGsdFilesManager.InitializeGsdValidCachFromFile()?.ToList();
@@ -109,7 +109,7 @@ namespace MWPNRunner
 
         }
 
-        private void InitializeSmartGsdTemplateFormDir(string smartGSDTemplateDir)
+        private void InitializeSmartGsdTemplateFromDir(string smartGSDTemplateDir)
         {
             RunnerArgs runnerArgs = _serviceProvider.GetRequiredService<IOptions<RunnerArgs>>().Value;
             HashSet<string> skipInitGsdNames = new HashSet<string>();
