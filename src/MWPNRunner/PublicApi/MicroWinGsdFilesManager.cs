@@ -43,9 +43,9 @@ namespace MWPNRunner
                 return result;
             }
             string copiedFilePath = filePath;
-            string mvsInstallDir = Path.GetDirectoryName(filePath);
-            bool insatlled = false;
-            if (string.Compare(mvsInstallDir, GetGSDInstallPath(), true) != 0)
+            string sourceDir = Path.GetDirectoryName(filePath);
+            bool installed = false;
+            if (string.Compare(sourceDir, GetGSDInstallPath(), true) != 0)
             {
                 try
                 {
@@ -53,7 +53,7 @@ namespace MWPNRunner
                     if (!File.Exists(copiedFilePath))
                     {
                         File.Copy(filePath, copiedFilePath);
-                        insatlled = true;
+                        installed = true;
                     }
                     else
                     {
@@ -98,7 +98,7 @@ namespace MWPNRunner
                 result.ErrorMessages.Add("An error occurred while importing the GSD file.");
                 result.ErrorMessages.Add(ex.Message);
             }
-            if ((!result.IsSuccess || !result.IsValid) && insatlled)
+            if ((!result.IsSuccess || !result.IsValid) && installed)
             {
                 try
                 {
@@ -253,10 +253,10 @@ namespace MWPNRunner
         {
             try
             {
-                string gsdCachesPath = Path.Combine(GetGSDInstallPath(), "InstallLog.dat");
-                if (File.Exists(gsdCachesPath))
+                string installLogPath = Path.Combine(GetGSDInstallPath(), "InstallLog.dat");
+                if (File.Exists(installLogPath))
                 {
-                    using (FileStream stream = new FileStream(gsdCachesPath, FileMode.Open, FileAccess.Read))
+                    using (FileStream stream = new FileStream(installLogPath, FileMode.Open, FileAccess.Read))
                     {
                         byte[] buffers = new byte[stream.Length];
                         stream.Read(buffers);
@@ -264,8 +264,8 @@ namespace MWPNRunner
                         {
                             return null;
                         }
-                        UInt32 zipLength = BitConverter.ToUInt32(buffers, 0);
-                        if (zipLength == 0)
+                        UInt32 decompressedLength = BitConverter.ToUInt32(buffers, 0);
+                        if (decompressedLength == 0)
                         {
                             return null;
                         }
@@ -285,24 +285,24 @@ namespace MWPNRunner
                                 using (MemoryStream outStream = new MemoryStream())
                                 {
                                     deflateStream.CopyTo(outStream);
-                                    byte[] decopmressedBytes = outStream.ToArray();
-                                    if (decopmressedBytes != null && decopmressedBytes.Length == (uint)zipLength)
+                                    byte[] decompressedBytes = outStream.ToArray();
+                                    if (decompressedBytes != null && decompressedBytes.Length == (uint)decompressedLength)
                                     {
                                         Dictionary<string, string> items= new Dictionary<string, string>();
                                         int offset = 0;
-                                        int countInt = BitConverter.ToInt32(decopmressedBytes, 0);
+                                        int countInt = BitConverter.ToInt32(decompressedBytes, 0);
                                         offset += 4;
                                         for (int i = 0; i < countInt; i++)
                                         {
-                                            if (offset >= zipLength)
+                                            if (offset >= decompressedLength)
                                                 break;
-                                            UInt16 nameLength = BitConverter.ToUInt16(decopmressedBytes, offset);
+                                            UInt16 nameLength = BitConverter.ToUInt16(decompressedBytes, offset);
                                             offset += 2;
-                                            string gsdName = Encoding.ASCII.GetString(decopmressedBytes, offset, nameLength).TrimEnd('\0');
+                                            string gsdName = Encoding.ASCII.GetString(decompressedBytes, offset, nameLength).TrimEnd('\0');
                                             offset += nameLength;
-                                            nameLength = BitConverter.ToUInt16(decopmressedBytes, offset);
+                                            nameLength = BitConverter.ToUInt16(decompressedBytes, offset);
                                             offset += 2;
-                                            string installDateTime = Encoding.ASCII.GetString(decopmressedBytes, offset, nameLength).TrimEnd('\0');
+                                            string installDateTime = Encoding.ASCII.GetString(decompressedBytes, offset, nameLength).TrimEnd('\0');
                                             offset += nameLength;
                                             items.Add(gsdName, installDateTime);
                                         }
@@ -326,8 +326,8 @@ namespace MWPNRunner
             List<GSDFileValidCache> gsdFileCaches = new List<GSDFileValidCache>();
             try
             {
-                string gsdinstalllDir = GetGSDInstallPath();
-                string gsdCachesPath = Path.Combine(gsdinstalllDir, "GSDFileValidCaches.json");
+                string gsdInstallDir = GetGSDInstallPath();
+                string gsdCachesPath = Path.Combine(gsdInstallDir, "GSDFileValidCaches.json");
                 if (File.Exists(gsdCachesPath))
                 {
                     for (int i = 0; i < ReadWriteCacheMaxRetry; i++)
@@ -366,7 +366,7 @@ namespace MWPNRunner
                     }
                     else if(!string.IsNullOrEmpty(cache.GsdName) && string.IsNullOrEmpty(cache.FilePath))
                     {
-                        cache.FilePath = Path.Combine(gsdinstalllDir, cache.GsdName);
+                        cache.FilePath = Path.Combine(gsdInstallDir, cache.GsdName);
                         if (File.Exists(cache.FilePath))
                         {
                             GSDFileValidCache newCache = CalcGsdFileHashValue(cache.FilePath);
@@ -393,7 +393,7 @@ namespace MWPNRunner
                     {
                         foreach(var item in basicItems)
                         {
-                            string gsdItemPath = Path.Combine(gsdinstalllDir, item.Key);
+                            string gsdItemPath = Path.Combine(gsdInstallDir, item.Key);
                             GSDFileValidCache fillCache = new GSDFileValidCache()
                             {
                                 GsdName = item.Key,
