@@ -189,7 +189,7 @@ namespace MWPNRunner
                 }
             }
             skipInitGsdNames = MicroWinGsdMgr.Instance.InitializeGsds(gsdsNames, skipInitGsdNames.ToHashSet(), MicroWinGsdMgr.DefaulLanguage);
-            return skipInitGsdNames.Select(x => Path.GetFileName(x)).ToList<string>();
+            return skipInitGsdNames.Select(x => Path.GetFileName(x)).ToList();
         }
 
         public static void OrderGsdFileValidCaches(List<GSDFileValidCache> gsdFileCaches)
@@ -286,7 +286,7 @@ namespace MWPNRunner
                                 {
                                     deflateStream.CopyTo(outStream);
                                     byte[] decompressedBytes = outStream.ToArray();
-                                    if (decompressedBytes != null && decompressedBytes.Length == (uint)decompressedLength)
+                                    if (decompressedBytes != null && decompressedBytes.Length == decompressedLength)
                                     {
                                         Dictionary<string, string> items= new Dictionary<string, string>();
                                         int offset = 0;
@@ -498,7 +498,7 @@ namespace MWPNRunner
 
         public static string? GetGSDInstallPath()
         {
-            string gsdInstallPath = Path.Combine(String.Format("{0}\\Siemens\\STEP 7-MicroWIN SMART\\GSDML", Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)));
+            string gsdInstallPath = String.Format("{0}\\Siemens\\STEP 7-MicroWIN SMART\\GSDML", Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments));
             try
             {
                 if (!Directory.Exists(gsdInstallPath))
@@ -514,7 +514,7 @@ namespace MWPNRunner
 
         public static string? GetSmartTemplateGSDPath()
         {
-            string gsdSmartGsdTemplateDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), $"SmartGSDTemplate");
+            string gsdSmartGsdTemplateDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "SmartGSDTemplate");
             return gsdSmartGsdTemplateDir;
         }
     }
